@@ -79,8 +79,8 @@ internal sealed class ServiceInstallation
             if (request.Channel == "teste" && !_system.TestChannelAllowed()) return Refuse("Este computador não está autorizado a receber versões de teste.");
 
             var validation = ReleaseCheck.Validate(request.Entry, request.Signature, request.Channel, _system.Platform, _installed, _keys);
-            if (validation.Status == ReleaseStatus.Equal) return Refuse("Esta versão não é mais recente do que a instalada.");
-            if (validation.Status != ReleaseStatus.Valid || validation.Entry is null)
+            if (validation.Status == ReleaseStatus.UpToDate) return Refuse("Esta versão não é mais recente do que a instalada.");
+            if (validation.Status != ReleaseStatus.Newer || validation.Entry is null)
             {
                 UpdateLog.Write("serviço: pedido recusado (" + validation.Reason + ")");
                 return Refuse("A atualização não passou na verificação do serviço.");
@@ -124,6 +124,36 @@ internal sealed class ServiceInstallation
         }
         UpdateLog.Write("serviço: a " + entry.Version + " foi aceite (sessão " + session.ToString(CultureInfo.InvariantCulture) + ")");
         return (new ServiceResponse(true), new PreparedInstallation(entry, path, session, clientPid));
+    }
+
+    /// <summary>
+    /// Runs an accepted installer: writes the pending request first, so that a restarted service can
+    /// finish it, waits a while for the app to close in the asking session, runs the installer
+    /// silently and records the result through <see cref="FinishAsync"/>.
+    /// </summary>
+    public async Task RunAsync(PreparedInstallation prepared, CancellationToken cancellation)
+    {
+        var pending = new PendingRequest(prepared.Entry.Version, prepared.Session, 0, default, Log, _system.Now);
+        WriteJson(Pending, pending, UpdatesJson.Default.PendingRequest);
+
+        var appUntil = _system.Now + WaitForApp;
+        while (FilesInUseIn(prepared.Session) && _system.Now < appUntil) await _system.Delay(TimeSpan.FromMilliseconds(500), cancellation).ConfigureAwait(false);
+
+        int? code = null;
+        try
+        {
+            // Inno Setup's switches: no windows, no prompts, no restart, and the log CodeFromLog reads.
+            var (pid, started) = _system.StartInstaller(prepared.Installer, ["/VERYSILENT", "/SUPPRESSMSGBOXES", "/NORESTART", "/LOG=" + Log]);
+            UpdateLog.Write("serviço: o instalador da " + pending.Version + " arrancou (processo " + pid.ToString(CultureInfo.InvariantCulture) + ")");
+            pending = pending with { InstallerPid = pid, InstallerStarted = started };
+            WriteJson(Pending, pending, UpdatesJson.Default.PendingRequest);
+            code = await _system.ExitCodeAsync(pid, started, WaitForInstaller, cancellation).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is Win32Exception or IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            UpdateLog.Write("serviço: o instalador não arrancou — " + UpdateLog.Describe(exception));
+        }
+        await FinishAsync(pending, code).ConfigureAwait(false);
     }
 
     /// <summary>Solta o lock de <see cref="Validate"/> quando o cliente desiste a meio da transferência.</summary>

@@ -28,6 +28,42 @@ internal sealed class UpdateService : ServiceBase
         return 0;
     }
 
+    /// <summary>Registers the service when it is missing, closes its ACL and starts it: 0 when it runs.</summary>
+    public static int Ensure()
+    {
+        if (Win32Service.ServiceState(Constants.ServiceName) is null)
+        {
+            RunTool(ServiceTool, "create", Constants.ServiceName, "binPath=", "\"" + Environment.ProcessPath + "\" --servico", "start=", "auto");
+        }
+        // SYSTEM and administrators keep full control; users may query the service and start it,
+        // but not change, stop or delete it.
+        RunTool(ServiceTool, "sdset", Constants.ServiceName,
+            "D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)(A;;CCLCSWRPLORC;;;AU)");
+        if (Win32Service.ServiceState(Constants.ServiceName) is not (_, true)) RunTool(ServiceTool, "start", Constants.ServiceName);
+        return WaitForState(state => state is (_, true)) ? 0 : 1;
+    }
+
+    /// <summary>Stops and deletes the service: 0 when it is gone.</summary>
+    public static int Remove()
+    {
+        RunTool(ServiceTool, "stop", Constants.ServiceName);
+        RunTool(ServiceTool, "delete", Constants.ServiceName);
+        return WaitForState(state => state is null) ? 0 : 1;
+    }
+
+    private static string ServiceTool => Path.Combine(Environment.SystemDirectory, "sc.exe");
+
+    // sc returns once the manager has taken the order, before the service has started or stopped.
+    private static bool WaitForState(Func<(bool Installed, bool Running)?, bool> reached)
+    {
+        for (var attempt = 0; attempt < 30; attempt++)
+        {
+            if (reached(Win32Service.ServiceState(Constants.ServiceName))) return true;
+            Thread.Sleep(1000);
+        }
+        return false;
+    }
+
     protected override void OnStart(string[] args)
     {
         // The token is copied before Task.Run so the worker never reads the field after OnStop has
