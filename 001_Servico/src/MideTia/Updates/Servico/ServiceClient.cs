@@ -141,6 +141,9 @@ internal static class ServiceClient
         }
     }
 
+    /// <summary>How long a client waits for the service's pipe.</summary>
+    private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(5);
+
     /// <summary>Opens the pipe and proves the service is the one answering.</summary>
     /// <param name="ct">Cancels the wait for a connection.</param>
     /// <returns>
@@ -158,9 +161,17 @@ internal static class ServiceClient
             // establish who is asking.
             impersonationLevel: TokenImpersonationLevel.Impersonation);
 
-        // There is no timeout here. Only the caller's token stops a wait for a pipe that nobody is
-        // listening on.
-        await pipe.ConnectAsync(ct).ConfigureAwait(false);
+        // A pipe that nobody is listening on is given up after ConnectTimeout, as an unreachable
+        // service.
+        try
+        {
+            await pipe.ConnectAsync(ConnectTimeout, ct).ConfigureAwait(false);
+        }
+        catch (TimeoutException)
+        {
+            await pipe.DisposeAsync().ConfigureAwait(false);
+            return null;
+        }
 
         // Connected to, never authenticated to: anything can sit at the name we just
         // reached. Confirm it is SYSTEM's service with the path registered at build time
