@@ -76,6 +76,34 @@ public sealed class ServiceFlowTests : IDisposable
     }
 
     [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task An_install_whose_pending_file_cannot_be_written_or_claimed_still_frees_the_slot(bool resumed)
+    {
+        if (resumed)
+        {
+            var pending = new PendingRequest("1.1.0", Session, 4242, DateTime.Now, Path.Combine(_folder, "instalacao.log"), _system.Now);
+            File.WriteAllText(_installation.Pending, JsonSerializer.Serialize(pending, UpdatesJson.Default.PendingRequest));
+            var finishing = _installation.FinishPendingAsync(CancellationToken.None);
+            File.Delete(_installation.Pending);
+            _system.InstallerExit.SetResult(0);
+            await finishing.WaitAsync(Patience);
+        }
+        else
+        {
+            // The pending request's temporary file can't be written, as on a full or failing disk.
+            Directory.CreateDirectory(_installation.Pending + ".tmp");
+            await InstallAsync(Releases.Signed(Releases.Entry()), Releases.Installer);
+            await WaitUntilFreeAsync();
+            Assert.Null(_system.InstallerBytes);
+        }
+
+        Assert.Null(_installation.Installing);
+        Assert.Null(_installation.Last);
+        Assert.False(_system.Reopened.Task.IsCompleted);
+    }
+
+    [Theory]
     [InlineData("ocupado", "Já está uma atualização")]
     [InlineData("teste", "não está autorizado a receber versões de teste")]
     [InlineData("outra-sessao", "Há outra pessoa")]

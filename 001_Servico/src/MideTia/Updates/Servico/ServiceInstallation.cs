@@ -134,14 +134,14 @@ internal sealed class ServiceInstallation
     public async Task RunAsync(PreparedInstallation prepared, CancellationToken cancellation)
     {
         var pending = new PendingRequest(prepared.Entry.Version, prepared.Session, 0, default, Log, _system.Now);
-        WriteJson(Pending, pending, UpdatesJson.Default.PendingRequest);
-
-        var appUntil = _system.Now + WaitForApp;
-        while (FilesInUseIn(prepared.Session) && _system.Now < appUntil) await _system.Delay(TimeSpan.FromMilliseconds(500), cancellation).ConfigureAwait(false);
-
         int? code = null;
         try
         {
+            WriteJson(Pending, pending, UpdatesJson.Default.PendingRequest);
+
+            var appUntil = _system.Now + WaitForApp;
+            while (FilesInUseIn(prepared.Session) && _system.Now < appUntil) await _system.Delay(TimeSpan.FromMilliseconds(500), cancellation).ConfigureAwait(false);
+
             // Inno Setup's switches: no windows, no prompts, no restart, and the log CodeFromLog reads.
             var (pid, started) = _system.StartInstaller(prepared.Installer, ["/VERYSILENT", "/SUPPRESSMSGBOXES", "/NORESTART", "/LOG=" + Log]);
             UpdateLog.Write("serviço: o instalador da " + pending.Version + " arrancou (processo " + pid.ToString(CultureInfo.InvariantCulture) + ")");
@@ -193,12 +193,12 @@ internal sealed class ServiceInstallation
 
     internal async Task FinishAsync(PendingRequest pending, int? code)
     {
-        // Renaming the pending file claims the request, so it cannot be finished twice. If the
-        // rename fails, no result is recorded and the app is not reopened.
-        try { File.Move(Pending, InProgress, overwrite: true); }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return; }
         try
         {
+            // Renaming the pending file claims the request, so it cannot be finished twice. If the
+            // rename fails, no result is recorded and the app is not reopened, but the slot is freed.
+            try { File.Move(Pending, InProgress, overwrite: true); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return; }
             try
             {
                 var shown = _system.VersionOf(_appExecutable);
