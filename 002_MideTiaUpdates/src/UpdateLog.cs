@@ -28,7 +28,7 @@ public static class UpdateLog
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
 
                 // Kept small; older history is dropped rather than growing forever.
                 var info = new FileInfo(path);
