@@ -85,6 +85,7 @@ public sealed class ServiceFlowTests : IDisposable
             var pending = new PendingRequest("1.1.0", Session, 4242, DateTime.Now, Path.Combine(_folder, "instalacao.log"), _system.Now);
             File.WriteAllText(_installation.Pending, JsonSerializer.Serialize(pending, UpdatesJson.Default.PendingRequest));
             var finishing = _installation.FinishPendingAsync(CancellationToken.None);
+            // The pending file is gone by the time the installer ends, so the claim fails.
             File.Delete(_installation.Pending);
             _system.InstallerExit.SetResult(0);
             await finishing.WaitAsync(Patience);
