@@ -193,5 +193,5 @@ internal static class ServiceClient
     /// installed and whether it is running, independently.
     /// </returns>
     public static (bool Installed, bool Running)? ServiceState() =>
-        Win32Service.ServiceState("MideTiaAtualizacoes");
+        Win32Service.ServiceState(Constants.ServiceName);
 }

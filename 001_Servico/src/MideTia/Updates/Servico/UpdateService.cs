@@ -14,7 +14,7 @@ internal sealed class UpdateService : ServiceBase
 
     public UpdateService()
     {
-        ServiceName = "MideTiaAtualizacoes";
+        ServiceName = Constants.ServiceName;
         CanStop = true;
     }
 
@@ -106,7 +106,7 @@ internal sealed class UpdateService : ServiceBase
             var pending = installation.FinishPendingAsync(stop);
 
             // Returns only when stop is cancelled; the pending install keeps running alongside it.
-            await PipeServer.ServeAsync(installation, "MideTia.Atualizacoes", stop).ConfigureAwait(false);
+            await PipeServer.ServeAsync(installation, Constants.PipeName, stop).ConfigureAwait(false);
 
             // O canal so acaba quando o serviço esta a desligar; espera-se ainda pela
             // instalacao pendente.
