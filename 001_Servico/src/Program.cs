@@ -30,7 +30,7 @@ static class Program
             "--servico"            => Task.FromResult(UpdateService.RunService()),
             "--garantir-servico"   => Task.FromResult(UpdateService.Ensure()),
             "--remover-servico"    => Task.FromResult(UpdateService.Remove()),
-            "--cliente"            => MideTia.Updates.Servico.ClientMode.RunAsync(args[1..]),
+            "--cliente"            => ClientMode.RunAsync(args[1..]),
             _                      => Task.FromResult(Usage()),
         };
     }

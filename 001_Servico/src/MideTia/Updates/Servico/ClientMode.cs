@@ -51,7 +51,7 @@ internal static class ClientMode
                 // Prints the literal null when ServiceState returns nothing, the same way Print
                 // handles a missing response.
                 Console.WriteLine(presenca is { } p
-                    ? JsonSerializer.Serialize(new ServicePresence(p.Item1, p.Item2), UpdatesJson.Default.ServicePresence)
+                    ? JsonSerializer.Serialize(new ServicePresence(p.Installed, p.Running), UpdatesJson.Default.ServicePresence)
                     : "null");
                 return 0;
             }

@@ -1,8 +1,6 @@
 using System.Text;
 using System.Text.Json;
 
-using MideTia.Updates.Core;
-
 namespace MideTia.Updates.Servico;
 
 /// <summary>
