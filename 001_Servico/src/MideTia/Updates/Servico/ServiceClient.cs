@@ -16,8 +16,8 @@ namespace MideTia.Updates.Servico;
 /// </remarks>
 internal static class ServiceClient
 {
-    /// <summary>Asks the service whether an update may be installed right now.</summary>
-    /// <param name="question">A free-text summary of what is about to happen.</param>
+    /// <summary>Asks the service a question that changes nothing: its last result or its install in progress.</summary>
+    /// <param name="question">The request name, <c>resultado</c> or <c>estado</c>.</param>
     /// <param name="ct">Cancels the wait for the service to reply.</param>
     /// <returns>
     /// The service's <see cref="ServiceResponse"/>, or <see langword="null"/> when the
@@ -35,11 +35,11 @@ internal static class ServiceClient
 
         // This is linked to the caller's token, so either the caller or the ten-second limit can
         // end the exchange.
-        using var voice = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
         // The whole exchange, question and answer, is bounded so that a silent service
         // cannot keep the caller waiting indefinitely.
-        voice.CancelAfter(TimeSpan.FromSeconds(10));
+        deadline.CancelAfter(TimeSpan.FromSeconds(10));
 
         try
         {
@@ -47,10 +47,10 @@ internal static class ServiceClient
                 UpdatesJson.Default.ServiceRequest);
             // The newline ends the request line, because the reply is read back line by line.
             await stream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(request + '\n'),
-                voice.Token).ConfigureAwait(false);
+                deadline.Token).ConfigureAwait(false);
 
             return ServiceProtocol.Read(
-                await ServiceRequestHandler.ReadLineAsync(stream, voice.Token).ConfigureAwait(false),
+                await ServiceRequestHandler.ReadLineAsync(stream, deadline.Token).ConfigureAwait(false),
                 UpdatesJson.Default.ServiceResponse);
         }
         catch (Exception e) when (e is IOException or OperationCanceledException or
@@ -89,8 +89,8 @@ internal static class ServiceClient
             return null;
         }
 
-        using var ask = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        ask.CancelAfter(AnswerTimeout);
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        deadline.CancelAfter(AnswerTimeout);
 
         try
         {
@@ -99,11 +99,11 @@ internal static class ServiceClient
             var request = new ServiceRequest("instalar", signed.Entry, signed.Signature, channel);
             await stream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(
                 ServiceProtocol.Line(request, UpdatesJson.Default.ServiceRequest) + '\n'),
-                ask.Token).ConfigureAwait(false);
+                deadline.Token).ConfigureAwait(false);
 
             // The service answers the request before it accepts the installer.
             var response = ServiceProtocol.Read(
-                await ServiceRequestHandler.ReadLineAsync(stream, ask.Token).ConfigureAwait(false),
+                await ServiceRequestHandler.ReadLineAsync(stream, deadline.Token).ConfigureAwait(false),
                 UpdatesJson.Default.ServiceResponse);
             // A refusal or an unreadable reply ends the exchange before the installer is opened,
             // so a rejected request never sends the file.
@@ -120,16 +120,16 @@ internal static class ServiceClient
                 // The installer bytes follow the request line on the same stream. The service must
                 // read exactly one line first; anything it reads ahead would swallow the start of
                 // the file.
-                await file.CopyToAsync(stream, ask.Token).ConfigureAwait(false);
+                await file.CopyToAsync(stream, deadline.Token).ConfigureAwait(false);
             }
             // The final answer is only awaited after a flush, so no installer bytes are still held
             // in a buffer while both sides wait.
-            await stream.FlushAsync(ask.Token).ConfigureAwait(false);
+            await stream.FlushAsync(deadline.Token).ConfigureAwait(false);
 
             // The same token covers the request, the copy and this read. Three minutes is the
             // limit for the whole exchange, not for each step.
             return ServiceProtocol.Read(
-                await ServiceRequestHandler.ReadLineAsync(stream, ask.Token).ConfigureAwait(false),
+                await ServiceRequestHandler.ReadLineAsync(stream, deadline.Token).ConfigureAwait(false),
                 UpdatesJson.Default.ServiceResponse);
         }
         catch (Exception e) when (e is IOException or OperationCanceledException or

@@ -32,25 +32,25 @@ internal static class ServiceRequestHandler
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(stop);
             deadline.CancelAfter(RequestTimeout);
 
-            // A null line means end of stream or an overlong line; type is then null and the
-            // request is answered as invalid.
-            var type = ServiceProtocol.Read<ServiceRequest>(await ReadLineAsync(connection, deadline.Token).ConfigureAwait(false),
+            // A null line means end of stream or an overlong line; request is then null and
+            // answered as invalid.
+            var request = ServiceProtocol.Read<ServiceRequest>(await ReadLineAsync(connection, deadline.Token).ConfigureAwait(false),
                 UpdatesJson.Default.ServiceRequest);
-            if (type?.Request == "resultado")
+            if (request?.Request == "resultado")
             {
                 // Sem efeitos: so devolve o resultado da ultima instalacao.
                 await WriteAsync(connection,
                     new ServiceResponse(true, null, installation.Last, null), stop).ConfigureAwait(false);
                 return;
             }
-            if (type?.Request == "estado")
+            if (request?.Request == "estado")
             {
                 // Sem efeitos: so diz que instalacao este serviço esta a fazer.
                 await WriteAsync(connection,
                     new ServiceResponse(true, null, null, installation.Installing), stop).ConfigureAwait(false);
                 return;
             }
-            if (type?.Request != "instalar")
+            if (request?.Request != "instalar")
             {
                 await WriteAsync(connection,
                     new ServiceResponse(false, "Pedido inválido.", null, null), stop).ConfigureAwait(false);
@@ -59,7 +59,7 @@ internal static class ServiceRequestHandler
 
             // Validate may reserve the installation slot. validated is set before the reply is
             // written so that a failed write still releases it.
-            var response = installation.Validate(type, session, out var entry);
+            var response = installation.Validate(request, session, out var entry);
             validated = response.Ok;
             await WriteAsync(connection, response, stop).ConfigureAwait(false);
             if (!response.Ok) return;
