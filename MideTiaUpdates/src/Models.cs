@@ -18,15 +18,15 @@ public sealed record ReleaseValidation(ReleaseStatus Status, ReleaseEntry? Entry
 
 public static class ReleaseCheck
 {
-    public static System.Version Normalise(System.Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0));
-    public static string Text(System.Version v) => Normalise(v).ToString(3);
+    public static Version Normalise(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0));
+    public static string Text(Version v) => Normalise(v).ToString(3);
 
-    public static System.Version? ParseVersion(string? text)
-        => System.Version.TryParse(text, out var v) ? Normalise(v) : null;
+    public static Version? ParseVersion(string? text)
+        => Version.TryParse(text, out var v) ? Normalise(v) : null;
 
     // The entry is trusted only once its signature verifies over the exact text received.
     public static ReleaseValidation Validate(string? entryText, string? signature, string? channel, string platform,
-        System.Version? installed, IEnumerable<string> keys)
+        Version? installed, IEnumerable<string> keys)
     {
         if (!ReleaseSignature.IsValid(entryText, signature, keys)) return Rejected("assinatura inválida");
         var entry = ReleaseEntry.FromJson(entryText);
@@ -35,7 +35,7 @@ public static class ReleaseCheck
         if (entry.Platform != platform) return Rejected("plataforma " + entry.Platform);
         if (!ReleaseEntry.IsSafeFileName(entry.File, entry.Platform)) return Rejected("ficheiro " + entry.File);
         if (ParseVersion(entry.Version) is not { } version) return Rejected("versão " + entry.Version);
-        var current = installed is null ? new System.Version(0, 0, 0) : Normalise(installed);
+        var current = installed is null ? new Version(0, 0, 0) : Normalise(installed);
         if (entry.MinimumVersion is not null && (ParseVersion(entry.MinimumVersion) is not { } minimum || current < minimum))
             return Rejected("versão mínima " + entry.MinimumVersion);
         return new(version > current ? ReleaseStatus.Newer : ReleaseStatus.UpToDate, entry);
