@@ -7,7 +7,7 @@ using MideTia.Updates.Servico;
 
 namespace MideTia.Updates.Tests;
 
-/// <summary>The service's jobs through ServiceRequestHandler on a real pipe, as PipeServer hands it each client.</summary>
+/// <summary>The service's requests through ServiceRequestHandler on a real pipe, as PipeServer hands it each client.</summary>
 public sealed class ServiceFlowTests : IDisposable
 {
     private const int Session = 1;
